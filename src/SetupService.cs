@@ -15,7 +15,7 @@ public static class SetupService {
     const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ScreenBridge";
     const string ServiceKey = @"SYSTEM\CurrentControlSet\Services\ScreenBridge";
     const int Build = 138;
-    static string Root { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ScreenBridge"); } }
+    static string Root { get { return Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"), "ScreenBridge"); } }
     static string Tx { get { return Path.Combine(Root, ".setup72-recovery"); } }
     static string Exe { get { return Path.Combine(Root, "ScreenBridge.exe"); } }
     static JavaScriptSerializer Json = new JavaScriptSerializer();

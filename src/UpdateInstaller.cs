@@ -108,7 +108,7 @@ public static class UpdateInstaller {
    if(verifyOnly){using(ZipArchive z=new ZipArchive(Resource("payload"),ZipArchiveMode.Read)){if(z.Entries.Count!=files.Count)throw new IOException("Payload count mismatch");foreach(ZipArchiveEntry e in z.Entries)using(Stream s=e.Open())if(!files.ContainsKey(e.FullName)||Hash(s)!=files[e.FullName])throw new IOException("Payload mismatch");}return 0;}
    WindowsPrincipal administrator=new WindowsPrincipal(WindowsIdentity.GetCurrent());
    if(!administrator.IsInRole(WindowsBuiltInRole.Administrator))throw new IOException("请通过 Windows 管理员确认运行更新安装器。");
-   string installRoot=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"ScreenBridge");
+   string installRoot=Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"),"ScreenBridge");
    string currentExe=SafePath(installRoot,"ScreenBridge.exe");
    if(!File.Exists(currentExe))throw new IOException("此安装器用于更新已安装的 ScreenBridge；未找到现有版本。");
    using(RegistryKey uninstall=Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\ScreenBridge",true)){
