@@ -147,13 +147,18 @@ public static class SetupService {
             else if (File.Exists(Exe) || state.HadService) throw new IOException("Unregistered existing installation; refusing to overwrite");
         }
         if (state.HadService) using (ServiceController controller = new ServiceController("ScreenBridge")) state.WasRunning = controller.Status != ServiceControllerStatus.Stopped;
-        Directory.CreateDirectory(Tx);
-        // The helper and the checksum list get an empty expected hash, so they never match and are
-        // always backed up with the payload.
-        Dictionary<string, string> changed = Manifest(manifest); changed["ScreenBridgeSetupService.exe"] = String.Empty; changed["SETUP_SHA256SUMS.txt"] = String.Empty;
-        // State is saved before anything is stopped, so Rollback can always find the file list and
-        // the original service and registry state.
-        state.Files = UpdateInstaller.Backup(changed, Root, Path.Combine(Tx, "files")); Save(state);
+        Directory.CreateDirectory(Tx); Dictionary<string, string> changed;
+        // Nothing is stopped or changed before the state is saved, so a failure up to then deletes
+        // the new recovery folder: left without its state file, it would block every later prepare
+        // and rollback.
+        try {
+            // The helper and the checksum list get an empty expected hash, so they never match and are
+            // always backed up with the payload.
+            changed = Manifest(manifest); changed["ScreenBridgeSetupService.exe"] = String.Empty; changed["SETUP_SHA256SUMS.txt"] = String.Empty;
+            // State is saved before anything is stopped, so Rollback can always find the file list and
+            // the original service and registry state.
+            state.Files = UpdateInstaller.Backup(changed, Root, Path.Combine(Tx, "files")); Save(state);
+        } catch { Directory.Delete(Tx, true); throw; }
         // Any failure while stopping or checking write access restores the backup at once, then
         // rethrows.
         try { StopService(); StopProcesses(); StopInstalledHelpers(); CheckChangedFilesWritable(Root, changed); } catch { Rollback(); throw; }

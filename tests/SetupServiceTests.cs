@@ -28,6 +28,7 @@ public class SetupServiceTests {
 
     [Fact] public void FreshInstallCreatesAndStartsTheServiceAndRecordsBuild138() {
         using (Machine machine = new Machine()) {
+            Machine.Result missing = machine.Setup("prepare", Machine.Manifest + ".missing"); Assert.Equal(1, missing.Code); Assert.StartsWith("Could not find file", missing.Error);
             machine.Install();
             Assert.Equal("expand:\"" + Path.Combine(machine.Root, "ScreenBridge.exe") + "\" --service", machine.Values(Machine.Service)["ImagePath"]);
             Assert.Single(machine.ServiceProcesses());
