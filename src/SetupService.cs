@@ -12,7 +12,7 @@ using Microsoft.Win32;
 using System.Web.Script.Serialization;
 
 public static class SetupService {
-    const string Key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ScreenBridge";
+    const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ScreenBridge";
     const string ServiceKey = @"SYSTEM\CurrentControlSet\Services\ScreenBridge";
     const int Build = 138;
     static string Root { get { return Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"), "ScreenBridge"); } }
@@ -127,7 +127,7 @@ public static class SetupService {
         // one is moved aside under a unique name so Tx can be reused.
         if (Directory.Exists(Tx)) { State old = Load(); if (!old.Committed) throw new IOException("Previous installation requires recovery: " + Tx); Directory.Move(Tx, Tx + "-" + Guid.NewGuid().ToString("N")); }
         State state = new State { HadService = HasService(), Values = new Dictionary<string,string>(), Kinds = new Dictionary<string,int>() };
-        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key)) {
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(UninstallKey)) {
             state.HadRegistry = key != null;
             if (key != null) {
                 if (!String.Equals(Convert.ToString(key.GetValue("InstallLocation")).TrimEnd('\\'), Root, StringComparison.OrdinalIgnoreCase)) throw new IOException("Unsupported existing installation directory");
@@ -179,7 +179,7 @@ public static class SetupService {
         // The uninstall entry, including ScreenBridgeBuild, is written only after the files
         // verify. Its build must stay equal to Build so the next Prepare accepts or refuses this
         // version.
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key)) { key.SetValue("InstallLocation", Root); key.SetValue("DisplayName", "ScreenBridge"); key.SetValue("DisplayVersion", "0.1.0-test.138"); key.SetValue("ScreenBridgeBuild", "138"); key.SetValue("DisplayIcon", Exe); key.SetValue("Publisher", "ScreenBridge"); key.SetValue("UninstallString", "\"" + Path.Combine(Root, "unins000.exe") + "\""); key.SetValue("SystemComponent", 1, RegistryValueKind.DWord); }
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKey)) { key.SetValue("InstallLocation", Root); key.SetValue("DisplayName", "ScreenBridge"); key.SetValue("DisplayVersion", "0.1.0-test.138"); key.SetValue("ScreenBridgeBuild", Build.ToString()); key.SetValue("DisplayIcon", Exe); key.SetValue("Publisher", "ScreenBridge"); key.SetValue("UninstallString", "\"" + Path.Combine(Root, "unins000.exe") + "\""); key.SetValue("SystemComponent", 1, RegistryValueKind.DWord); }
         // Once Committed is saved, Rollback does nothing and the next Prepare moves this folder
         // aside.
         state.Committed = true; Save(state);
@@ -191,7 +191,7 @@ public static class SetupService {
         if (state.CreatedService && HasService()) Sc("delete ScreenBridge");
         // Every current value is removed first, so keys added during the install do not survive.
         // DWord values were stored as strings and are parsed back to Int32.
-        if (state.HadRegistry) using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key)) { foreach (string name in key.GetValueNames()) key.DeleteValue(name); foreach (KeyValuePair<string, string> item in state.Values) { RegistryValueKind kind = (RegistryValueKind)state.Kinds[item.Key]; key.SetValue(item.Key, kind == RegistryValueKind.DWord ? (object)Int32.Parse(item.Value) : item.Value, kind); } } else Registry.LocalMachine.DeleteSubKeyTree(Key, false);
+        if (state.HadRegistry) using (RegistryKey key = Registry.LocalMachine.CreateSubKey(UninstallKey)) { foreach (string name in key.GetValueNames()) key.DeleteValue(name); foreach (KeyValuePair<string, string> item in state.Values) { RegistryValueKind kind = (RegistryValueKind)state.Kinds[item.Key]; key.SetValue(item.Key, kind == RegistryValueKind.DWord ? (object)Int32.Parse(item.Value) : item.Value, kind); } } else Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
         if (state.WasRunning) StartService();
         // Moving the folder removes Tx/state.json, so repeating Rollback returns early and Prepare
         // no longer sees a pending recovery.
@@ -211,7 +211,7 @@ public static class SetupService {
             else if (args[0] == "commit") Commit(args[1], Array.IndexOf(args, "--repair-service") >= 0);
             else if (args[0] == "rollback") Rollback();
             else if (args[0] == "uninstall-stop") { CheckService(); StopService(); StopProcesses(); }
-            else if (args[0] == "uninstall-finish") { CheckService(); if (HasService()) Sc("delete ScreenBridge"); Registry.LocalMachine.DeleteSubKeyTree(Key, false); }
+            else if (args[0] == "uninstall-finish") { CheckService(); if (HasService()) Sc("delete ScreenBridge"); Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false); }
             else throw new IOException("Unknown operation");
             return 0;
         } catch (Exception exception) { Console.Error.WriteLine(exception.Message); return 1; }
