@@ -83,9 +83,9 @@ public static class UpdateInstaller {
    // failAfter of -1 never matches a positive count, so no failure is injected in that case.
    if(FileHash(dst)!=kv.Value)throw new IOException("Installed checksum mismatch");if(++n==failAfter)throw new IOException("Injected transaction failure");}
  }
- static Stream Resource(string name){Assembly a=Assembly.GetExecutingAssembly();return a.GetManifestResourceStream(name);}
+ static Stream Resource(string name){return Assembly.GetExecutingAssembly().GetManifestResourceStream(name);}
  static void StopInstalledProcesses(string exe){
-  int unchangedSnapshots=0;
+  int cleanScans=0;
   for(int attempt=0;attempt<30;attempt++){
    bool observedRunner=false;
    // Only processes whose image path equals the installed exe are killed. MainModule can throw for
@@ -93,8 +93,8 @@ public static class UpdateInstaller {
    foreach(Process p in Process.GetProcessesByName("ScreenBridge")){using(p){try{if(p.HasExited)continue;if(string.Equals(p.MainModule.FileName,exe,StringComparison.OrdinalIgnoreCase)){observedRunner=true;p.Kill();if(!p.WaitForExit(10000))throw new IOException("旧程序尚未退出");}}catch(InvalidOperationException){if(!p.HasExited)throw;}}}
    // Returns only after two consecutive scans find no matching process, allowing for a copy the
    // service restarts between scans.
-   unchangedSnapshots=observedRunner?0:unchangedSnapshots+1;
-   if(unchangedSnapshots>=2)return;
+   cleanScans=observedRunner?0:cleanScans+1;
+   if(cleanScans>=2)return;
    System.Threading.Thread.Sleep(300);
   }
   throw new IOException("ScreenBridge 后台进程尚未停止，已停止更新。");
@@ -106,8 +106,7 @@ public static class UpdateInstaller {
   try{
    Dictionary<string,string> files=ReadManifest(Resource("checksums"));
    if(verifyOnly){using(ZipArchive z=new ZipArchive(Resource("payload"),ZipArchiveMode.Read)){if(z.Entries.Count!=files.Count)throw new IOException("Payload count mismatch");foreach(ZipArchiveEntry e in z.Entries)using(Stream s=e.Open())if(!files.ContainsKey(e.FullName)||Hash(s)!=files[e.FullName])throw new IOException("Payload mismatch");}return 0;}
-   WindowsPrincipal administrator=new WindowsPrincipal(WindowsIdentity.GetCurrent());
-   if(!administrator.IsInRole(WindowsBuiltInRole.Administrator))throw new IOException("请通过 Windows 管理员确认运行更新安装器。");
+   if(!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))throw new IOException("请通过 Windows 管理员确认运行更新安装器。");
    string installRoot=Path.Combine(Environment.GetEnvironmentVariable("ProgramFiles"),"ScreenBridge");
    string currentExe=SafePath(installRoot,"ScreenBridge.exe");
    if(!File.Exists(currentExe))throw new IOException("此安装器用于更新已安装的 ScreenBridge；未找到现有版本。");
